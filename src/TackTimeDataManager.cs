@@ -382,7 +382,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
             Timer.Start();
             List<KeyValuePair<ushort, double>> quences = new List<KeyValuePair<ushort, double>>();
             // The values are reversed, so the newest interval comes first in the shared cache.
-            foreach (double ms in MotionAvgTackTimes[guid].Item3.ToArray().Reverse())
+            foreach (double ms in MotionAvgTackTimes[guid].Item3.Reverse())
             {
                 quences.Add(new KeyValuePair<ushort, double>((ushort)actionid, ms));
             }
