@@ -103,7 +103,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
         {
             // The cache key has to match the prefix OnMotionTrriger writes, which is "tacktime_"
             // followed by the enum name and sequence. When nothing matches, the method returns -1.
-            List<KeyValuePair<ushort, double>> values = TackTimeShareCache.ReadValueFromMemory($"{typeof(TEnum).Name + workflowseq}");
+            List<KeyValuePair<ushort, double>> values = TackTimeShareCache.ReadValueFromMemory($"tacktime_{typeof(TEnum).Name + workflowseq}");
 
             foreach (KeyValuePair<ushort, double> valuePair in values)
             {
@@ -223,6 +223,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
                     // [0.5, 0.7] give slot 0 = 1.0 and slot 1 = 1.4. A run longer than 20 would
                     // overrun the array.
                     tts_1d[workflow.Key][iterator] += value.Value;
+                    prekey = value.Key;
                 }
             }
 
