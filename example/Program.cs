@@ -1,5 +1,6 @@
 using FreeSql;
 using Garretor.Dispenser.TackTimes.Collector;
+using Garretor.Dispenser.TackTimes.Entities;
 using System;
 using System.Data;
 using System.Linq;
@@ -31,7 +32,14 @@ namespace Garretor.Dispenser.TackTimes.Example
             IFreeSql freeSql = new FreeSqlBuilder().UseConnectionString(DataType.Sqlite, "Data Source=tacktime.db").Build();
             TackTime.OnTackTimeRecord += (record, step) => Console.WriteLine($"{record.TriggerTime:HH:mm:ss.fff} {record.WorkFlow} {step}");
             TackTime.OnTackTimeError += (record, exception) => Console.WriteLine($"{record.WorkFlow}: {exception.Message}");
-            TackTime.Start(freeSql, header => header.WorkFlow<GlueFlow>("1").WorkFlow<GlueFlow>("2").Register());
+            var yesterday = DateTime.Today.AddDays(-1);
+            if (freeSql.Select<TackTimeRecord>().WithSql("SELECT * FROM TackTimeRecord WHERE TriggerTime < @Today", new { DateTime.Today }).ToList().Count == 0)
+            {
+                // Yesterday's records, as a machine that ran then would have left them; the start archives them.
+                var steps = new[] { GlueFlow.Load, GlueFlow.Dispense, GlueFlow.Unload, GlueFlow.Load, GlueFlow.Dispense, GlueFlow.Unload, GlueFlow.Load };
+                freeSql.Insert(steps.Select((step, i) => new TackTimeRecord { ActionID = (int)step, WorkFlow = "GlueFlow1", TriggerTime = yesterday.AddHours(10).AddSeconds(1.5 * i) }));
+            }
+            var archive = TackTime.Start(freeSql, header => header.WorkFlow<GlueFlow>("1").WorkFlow<GlueFlow>("2").Register());
 
             var pauses = new[] { 120, 250, 80 };
             for (int cycle = 0; cycle < 2; cycle++)
@@ -65,6 +73,8 @@ namespace Garretor.Dispenser.TackTimes.Example
                 Console.WriteLine($"CT_Trace {workflow.Key}: [{string.Join(", ", workflow.Value.TakeWhile(v => v != 0))}]");
             }
             Print("Today", TackTime.Data.GetTackTimeRecords(DateTime.Today, "GlueFlow1").Result);
+            archive.Wait();
+            Print("Yesterday", TackTime.Data.GetTackTimeRecords(yesterday, "GlueFlow1").Result);
         }
 
         private static void Print(string title, DataTable table)

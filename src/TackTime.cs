@@ -2,6 +2,7 @@ using FreeSql;
 using Garretor.Dispenser.TackTimes.Entities;
 using Garretor.Repositories;
 using System;
+using System.Threading.Tasks;
 
 namespace Garretor.Dispenser.TackTimes.Collector
 {
@@ -28,14 +29,18 @@ namespace Garretor.Dispenser.TackTimes.Collector
         public static event Action<TackTimeRecord, Exception> OnTackTimeError;
 
         /// <summary>
-        /// Creates the repository and the data manager over the caller's IFreeSql, and hands the caller
-        /// a header to register its workflows on.
+        /// Creates the repository and the data manager over the caller's IFreeSql, hands the caller a
+        /// header to register its workflows on, then archives earlier days' records in the background
+        /// (after the registration, since an archive's first line takes the registered step names).
         /// </summary>
-        public static void Start(IFreeSql freeSql, Action<ITackTimeHeader> register)
+        /// <returns>The archive's run.</returns>
+        public static Task Start(IFreeSql freeSql, Action<ITackTimeHeader> register)
         {
             TackRepository = new FreeSqlRepository(freeSql);
-            Data = new TackTimeDataManager(freeSql);
+            var data = new TackTimeDataManager(freeSql);
+            Data = data;
             register(new TackTimeHeader(TackRepository));
+            return Task.Run(() => data.OnTackTimeBackup(1000));
         }
 
         public static ITackTimeRow Row<TEnum>(TEnum action) where TEnum : Enum

@@ -287,12 +287,11 @@ namespace Garretor.Dispenser.TackTimes.Collector
                             {
                                 var first = sequences.ElementAt(i);
                                 var second = (i > 0) ? sequences.ElementAt(i - 1) : sequences.ElementAt(i);
-                                // The last record closes the pending row only if the ActionID
-                                // dropped at that point. Otherwise the partial cycle is left out
-                                // of the table.
+                                // A cycle that the last record closes was added at the record
+                                // before it, so no row is added here; the partial cycle is left
+                                // out of the table.
                                 if ( second.ActionID > first.ActionID)
                                 {
-                                    dataTable.Rows.Add(recordRow);
                                     recordRow = dataTable.NewRow();
                                     recordTime = second.TriggerTime;
                                     j = 1;
@@ -482,7 +481,6 @@ namespace Garretor.Dispenser.TackTimes.Collector
                             var second = (i > 0) ? ordered.ElementAt(i - 1) : ordered.ElementAt(i);
                             if (second.ActionID > first.ActionID)
                             {
-                                texts.Add(sb.ToString());
                                 guid = second.Id;
                                 lastTime = second.TriggerTime;
                                 if (RecordsBackupCursor.ContainsKey(name))

@@ -32,7 +32,7 @@ namespace Garretor.Dispenser.TackTimes.Tests
         [Fact]
         public void Register_fills_steps_languages_and_rows_and_replaces_them_again()
         {
-            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<RegisterFlow>("A").Register());
+            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<RegisterFlow>("A").Register()).Wait();
 
             Assert.Equal(new[] { "Load", "Dispense" }, TackTimeHeader.TackTimeDescriptions["RegisterFlowA"].OrderBy(s => s.Key).Select(s => s.Value));
             Assert.Equal(("Glue", ""), TackTimeHeader.TackTimeLanuages["en"]["RegisterFlowA"]);
@@ -46,7 +46,7 @@ namespace Garretor.Dispenser.TackTimes.Tests
             Assert.Equal(new[] { "Load", "Dispense" }, first.Select(d => d.ActionName));
             Assert.Equal(new[] { "上料", "" }, first.Select(d => d.Description));
 
-            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<RegisterFlow>("A").Register());
+            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<RegisterFlow>("A").Register()).Wait();
             Collector.Eventually(() => Rows("RegisterFlowA").All(d => d.Id > first.Last().Id) && Rows("RegisterFlowA").Length > 0);
             Assert.Equal(new[] { 0, 1 }, Rows("RegisterFlowA").Select(d => d.ActionID));
         }
@@ -54,7 +54,7 @@ namespace Garretor.Dispenser.TackTimes.Tests
         [Fact]
         public void Refresh_brings_back_workflows_from_the_shared_block()
         {
-            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<RefreshFlow>().Register());
+            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<RefreshFlow>().Register()).Wait();
             TackTimeHeader.TackTimeDescriptions.Clear();
 
             TackTimeHeader.Refresh();

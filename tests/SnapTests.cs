@@ -25,7 +25,7 @@ namespace Garretor.Dispenser.TackTimes.Tests
         {
             var steps = new List<string>();
             Action<TackTimeRecord, string> onRecord = (record, step) => steps.Add($"{record.WorkFlow} {step}");
-            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<SnapFlow>("1").Register());
+            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<SnapFlow>("1").Register()).Wait();
             TackTime.OnTackTimeRecord += onRecord;
             try
             {

@@ -46,7 +46,7 @@ namespace Garretor.Dispenser.TackTimes.Tests
         [Fact]
         public void Step_times_give_the_latest_interval_each_step_and_sums_by_position()
         {
-            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<StepFlow>("T").Register());
+            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<StepFlow>("T").Register()).Wait();
             var t = Snap("T", StepFlow.Load, StepFlow.Dispense, StepFlow.Unload, StepFlow.Load, StepFlow.Dispense, StepFlow.Unload);
 
             Assert.Equal(t[3], TackTime.Data.TT(StepFlow.Load, "T"));
@@ -68,7 +68,7 @@ namespace Garretor.Dispenser.TackTimes.Tests
         [Fact]
         public void Trace_keeps_the_latest_20_intervals_a_step()
         {
-            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<StepFlow>("Many").Register());
+            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<StepFlow>("Many").Register()).Wait();
             for (int cycle = 0; cycle < 21; cycle++)
             {
                 TackTime.Row(StepFlow.Load).WorkFlowSeq("Many").Snap();
@@ -82,7 +82,7 @@ namespace Garretor.Dispenser.TackTimes.Tests
         [Fact]
         public void Disabled_step_times_stay_as_they_were_and_the_switch_is_written()
         {
-            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<StepFlow>("Off").Register());
+            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<StepFlow>("Off").Register()).Wait();
             var t = Snap("Off", StepFlow.Load, StepFlow.Dispense);
 
             TackTime.Data.Enabled = false;
