@@ -4,7 +4,6 @@
 // the key that the database assigns in insert order, and every value goes in as a parameter.
 using Microsoft.Data.Sqlite;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
@@ -44,7 +43,7 @@ namespace FreeSql
     internal class SqliteFreeSql : IFreeSql
     {
         private readonly string connectionString;
-        private readonly ConcurrentDictionary<Type, bool> tables = new ConcurrentDictionary<Type, bool>();
+        private readonly HashSet<Type> tables = new HashSet<Type>();
 
         public SqliteFreeSql(string connectionString) => this.connectionString = connectionString;
 
@@ -105,19 +104,24 @@ namespace FreeSql
             });
         }
 
+        // One statement at a time: a pooled connection that meets another one's write can report a
+        // table that the other one has just created as missing.
         private TResult Execute<T, TResult>(Func<SqliteConnection, TResult> work)
         {
-            using var connection = new SqliteConnection(connectionString);
-            connection.Open();
-            if (!tables.ContainsKey(typeof(T)))
+            lock (tables)
             {
-                var columns = Columns(typeof(T)).Select(p => p.Name == "Id" && p.PropertyType == typeof(long) ? "Id INTEGER PRIMARY KEY AUTOINCREMENT"
-                    : $"{p.Name} {(p.PropertyType == typeof(int) || p.PropertyType == typeof(long) ? "INTEGER" : "TEXT")}");
-                using var create = new SqliteCommand($"CREATE TABLE IF NOT EXISTS {typeof(T).Name} ({string.Join(",", columns)})", connection);
-                create.ExecuteNonQuery();
-                tables[typeof(T)] = true;
+                using var connection = new SqliteConnection(connectionString);
+                connection.Open();
+                if (!tables.Contains(typeof(T)))
+                {
+                    var columns = Columns(typeof(T)).Select(p => p.Name == "Id" && p.PropertyType == typeof(long) ? "Id INTEGER PRIMARY KEY AUTOINCREMENT"
+                        : $"{p.Name} {(p.PropertyType == typeof(int) || p.PropertyType == typeof(long) ? "INTEGER" : "TEXT")}");
+                    using var create = new SqliteCommand($"CREATE TABLE IF NOT EXISTS {typeof(T).Name} ({string.Join(",", columns)})", connection);
+                    create.ExecuteNonQuery();
+                    tables.Add(typeof(T));
+                }
+                return work(connection);
             }
-            return work(connection);
         }
 
         private static IEnumerable<PropertyInfo> Columns(Type type) => type.GetProperties().Where(p => p.CanWrite);
