@@ -1,5 +1,8 @@
 using FreeSql;
+using Garretor.Dispenser.TackTimes.Collector;
+using Garretor.Dispenser.TackTimes.Entities;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -25,6 +28,30 @@ namespace Garretor.Dispenser.TackTimes.Tests
             File.Delete("tests.db");
             File.Delete("tests.db-journal"); // left by a run that ended inside a transaction
             return new FreeSqlBuilder().UseConnectionString(DataType.Sqlite, "Data Source=tests.db").Build();
+        }
+
+        /// <summary>
+        /// Snaps the steps in turn on the workflow's sequence, a short pause apart, and gives their
+        /// trigger times.
+        /// </summary>
+        public static List<DateTime> Snap<TEnum>(string sequence, params TEnum[] steps) where TEnum : Enum
+        {
+            var times = new List<DateTime>();
+            Action<TackTimeRecord, string> onRecord = (record, step) => times.Add(record.TriggerTime);
+            TackTime.OnTackTimeRecord += onRecord;
+            try
+            {
+                foreach (var step in steps)
+                {
+                    TackTime.Row(step).WorkFlowSeq(sequence).Snap();
+                    Thread.Sleep(30);
+                }
+            }
+            finally
+            {
+                TackTime.OnTackTimeRecord -= onRecord;
+            }
+            return times;
         }
 
         /// <summary>

@@ -2,10 +2,8 @@ using Garretor.Dispenser.TackTimes.Collector;
 using Garretor.Dispenser.TackTimes.Entities;
 using Garretor.Repositories;
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace Garretor.Dispenser.TackTimes.Tests
@@ -37,21 +35,7 @@ namespace Garretor.Dispenser.TackTimes.Tests
         public void Today_gives_one_row_a_finished_cycle_from_the_database()
         {
             TackTime.Start(Collector.FreeSql, header => header.WorkFlow<TodayFlow>().Register()).Wait();
-            var times = new List<DateTime>();
-            Action<TackTimeRecord, string> onRecord = (record, step) => times.Add(record.TriggerTime);
-            TackTime.OnTackTimeRecord += onRecord;
-            try
-            {
-                foreach (var step in TwoCycles)
-                {
-                    TackTime.Row(step).Snap();
-                    Thread.Sleep(20);
-                }
-            }
-            finally
-            {
-                TackTime.OnTackTimeRecord -= onRecord;
-            }
+            var times = Collector.Snap("", TwoCycles);
             Collector.Eventually(() => Collector.FreeSql.Select<TackTimeRecord>().Where(r => r.WorkFlow == "TodayFlow").ToList().Count == TwoCycles.Length);
 
             var table = TackTime.Data.GetTackTimeRecords(DateTime.Today, "TodayFlow").Result;

@@ -1,10 +1,8 @@
 using Garretor.Dispenser.TackTimes.Collector;
-using Garretor.Dispenser.TackTimes.Entities;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace Garretor.Dispenser.TackTimes.Tests
@@ -20,26 +18,12 @@ namespace Garretor.Dispenser.TackTimes.Tests
     public class StepTimeTests
     {
         /// <summary>
-        /// Snaps the steps in turn on the workflow's sequence and gives each step's interval since the
-        /// step before, rounded as the collector keeps it.
+        /// Snaps the steps and gives each step's interval since the step before, rounded as the
+        /// collector keeps it.
         /// </summary>
         private static double[] Snap(string sequence, params StepFlow[] steps)
         {
-            var times = new List<DateTime>();
-            Action<TackTimeRecord, string> onRecord = (record, step) => times.Add(record.TriggerTime);
-            TackTime.OnTackTimeRecord += onRecord;
-            try
-            {
-                foreach (var step in steps)
-                {
-                    TackTime.Row(step).WorkFlowSeq(sequence).Snap();
-                    Thread.Sleep(30);
-                }
-            }
-            finally
-            {
-                TackTime.OnTackTimeRecord -= onRecord;
-            }
+            var times = Collector.Snap(sequence, steps);
             return times.Select((t, i) => Math.Round((t - times[Math.Max(i - 1, 0)]).TotalSeconds, 2)).ToArray();
         }
 
