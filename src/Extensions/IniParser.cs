@@ -11,8 +11,7 @@ namespace Garretor.Dispenser.TackTimes.Extensions
     {
         public static List<string> ReadSectionNames(string path)
         {
-            return File.ReadAllLines(path).Select(l => l.Trim())
-                .Where(l => l.StartsWith("[") && l.EndsWith("]")).Select(l => l.Substring(1, l.Length - 2)).ToList();
+            return File.ReadAllLines(path).Select(SectionName).Where(name => name != null).ToList();
         }
 
         /// <summary>
@@ -24,10 +23,19 @@ namespace Garretor.Dispenser.TackTimes.Extensions
             string current = null;
             foreach (var line in File.ReadAllLines(path).Select(l => l.Trim()))
             {
-                if (line.StartsWith("[") && line.EndsWith("]")) current = line.Substring(1, line.Length - 2);
+                if (SectionName(line) is string name) current = name;
                 else if (current == section && line.StartsWith(key + "=")) return line.Substring(key.Length + 1);
             }
             return null;
+        }
+
+        /// <summary>
+        /// The name in a "[Section]" line; null for any other line.
+        /// </summary>
+        private static string SectionName(string line)
+        {
+            line = line.Trim();
+            return line.StartsWith("[") && line.EndsWith("]") ? line.Substring(1, line.Length - 2) : null;
         }
 
         /// <summary>
