@@ -49,9 +49,9 @@ namespace Garretor.Dispenser.TackTimes.Collector
             }
             set
             {
-                // This compares against the cached value, which the field initializer sets to
-                // true, so writes only reach the INI file when the value actually changes.
-                if (value != enabled.Value)
+                // This compares against the switch as the getter reads it, so writes only reach the
+                // INI file when the value actually changes.
+                if (value != Enabled)
                 {
                     enabled = value;
                     var keypath = Path.Combine("C:\\TackTimeLog", Process.GetCurrentProcess().ProcessName, "TackTime.ini");
@@ -61,7 +61,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
         }
 
         private DateTime LastMotionTrriger { get; set; } = DateTime.MinValue;
-        private bool? enabled { get; set; } = true;
+        private bool? enabled { get; set; }
         private ConcurrentDictionary<string, DateTime> WorkFlowTimestamps = new ConcurrentDictionary<string, DateTime>();
         private ConcurrentDictionary<string, (long, long)> RecordsBackupCursor = new ConcurrentDictionary<string, (long, long)>();
 
@@ -315,6 +315,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
                         using (StreamReader stream = new StreamReader(File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.Read), Encoding.UTF8))
                         {
                             string line = stream.ReadLine();
+                            if (line == null) return;
                             // The first CSV line becomes the column names. Data lines with more
                             // fields than the header make the row indexer throw.
                             string[] row_column = line.Split(',');
@@ -461,10 +462,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
                                 }
                                 texts.Add(sb.ToString());
                                 sb.Clear();
-                                // When i is 0, no cycle has been written yet, so the guid is left
-                                // unchanged.
-                                if (i > 0 )
-                                    guid = first.Id;
+                                guid = first.Id;
                                 if (RecordsBackupCursor.ContainsKey(name))
                                 {
                                     RecordsBackupCursor[name] = (lastTime.ToFileTimeUtc(), guid);
@@ -495,10 +493,8 @@ namespace Garretor.Dispenser.TackTimes.Collector
                         }
                     }
 
-                    // The cursor is saved before the CSV is written. If the append then fails,
-                    // these rows count as archived and are not queried again.
-                    loadpath.WriteValue(name, "Utc", RecordsBackupCursor[name].Item1.ToString());
-                    loadpath.WriteValue(name, "Guid", RecordsBackupCursor[name].Item2.ToString());
+                    // A workflow with no cycle closed yet has no cursor and nothing to write.
+                    if (!RecordsBackupCursor.ContainsKey(name)) continue;
 
                     if (!Directory.Exists(Path.GetDirectoryName(path)))
                     {
@@ -525,6 +521,10 @@ namespace Garretor.Dispenser.TackTimes.Collector
                         stream.Flush();
                         stream.Close();
                     }
+                    // The cursor is saved after the CSV is written, so rows whose append fails are
+                    // queried again.
+                    loadpath.WriteValue(name, "Utc", RecordsBackupCursor[name].Item1.ToString());
+                    loadpath.WriteValue(name, "Guid", RecordsBackupCursor[name].Item2.ToString());
                 }
                 count = tasklist.Count;
             }

@@ -162,7 +162,8 @@ namespace Garretor.Dispenser.TackTimes.Collector
                 JsonObject child = new JsonObject();
                 foreach (var item in entity.Value)
                 {
-                    child.Add(item.ActionID.ToString(), item.ActionName);
+                    // A step listed twice (an enum alias, or a workflow queued twice) is set again.
+                    child[item.ActionID.ToString()] = item.ActionName;
                 }
                 root.Add(entity.Key, child);
             }

@@ -118,7 +118,18 @@ namespace Garretor.Dispenser.TackTimes.Collector
                     // 批量插入
                     if (records.Count > 0)
                     {
-                        await TackTimeRow<TEnum>.TackRepository.InsertManyAsync(records);
+                        try
+                        {
+                            await TackTimeRow<TEnum>.TackRepository.InsertManyAsync(records);
+                        }
+                        catch (Exception ex)
+                        {
+                            // The batch goes back to the queue for the next writer, and the caller
+                            // is told.
+                            foreach (var item in records) TackTimeQueue.Enqueue(item);
+                            TackTime.RaiseOnTackTimeError(records[0], ex);
+                            throw;
+                        }
                         await Task.Yield(); // 让出CPU，避免忙等待
                     }
 
@@ -141,8 +152,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
             {
                 // 异常处理和日志
                 System.Diagnostics.Debug.WriteLine(ex.Message + "\n\r" + ex.StackTrace);
-                // On failure the flag is cleared and the batch in hand is not inserted; the next
-                // Snap starts a new writer.
+                // On failure the flag is cleared; the next Snap starts a new writer.
                 Interlocked.Exchange(ref _isWriting, 0);
             }
         }

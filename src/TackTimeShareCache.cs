@@ -35,6 +35,9 @@ namespace Garretor.Dispenser.TackTimes.Collector
                     writer.Write((ushort)(item.Key + 1));
                     writer.Write(item.Value);
                 }
+                // The rest of the slot is cleared, so a longer list written there before leaves no
+                // stale entries.
+                writer.Write(new byte[200 - writer.BaseStream.Position]);
                 writer.Flush();
             }
 
@@ -76,18 +79,25 @@ namespace Garretor.Dispenser.TackTimes.Collector
             using (Mutex mutex = new Mutex(false, name + "Mutex"))
             {
                 mutex.WaitOne();
-                using var accessor = mmf[name].CreateViewStream();
-                // Writes over the start of the block without clearing it; a shorter text leaves
-                // old bytes after it.
-                using (StreamWriter streamWriter = new StreamWriter(accessor))
+                try
                 {
-                    streamWriter.Write(info.ToJsonString(new JsonSerializerOptions
+                    using var accessor = mmf[name].CreateViewStream();
+                    // The block is cleared first, so a shorter text leaves no old bytes after it.
+                    accessor.Write(new byte[accessor.Length], 0, (int)accessor.Length);
+                    accessor.Position = 0;
+                    using (StreamWriter streamWriter = new StreamWriter(accessor))
                     {
-                        PropertyNameCaseInsensitive = true,
-                        Encoder = JavaScriptEncoder.Create(UnicodeRanges.All)
-                    }));
+                        streamWriter.Write(info.ToJsonString(new JsonSerializerOptions
+                        {
+                            PropertyNameCaseInsensitive = true,
+                            Encoder = JavaScriptEncoder.Create(UnicodeRanges.All)
+                        }));
+                    }
                 }
-                mutex.ReleaseMutex();
+                finally
+                {
+                    mutex.ReleaseMutex();
+                }
             }
 
         }

@@ -3,6 +3,7 @@ using Garretor.Dispenser.TackTimes.Entities;
 using Garretor.Repositories;
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -54,9 +55,15 @@ namespace Garretor.Dispenser.TackTimes.Tests
         {
             var day = DateTime.Today.AddDays(-3).AddHours(8);
             var steps = new[] { 0, 1, 2, 0, 1, 2, 0 };
-            new FreeSqlRepository(Collector.FreeSql).InsertManyAsync(steps.Select((s, i) =>
-                new TackTimeRecord { ActionID = s, WorkFlow = "ArchiveFlow", TriggerTime = day.AddSeconds(1.5 * i) })).Wait();
+            // First a workflow that closed no cycle that day.
+            new FreeSqlRepository(Collector.FreeSql).InsertManyAsync(new[] { new TackTimeRecord { ActionID = 0, WorkFlow = "PartialFlow", TriggerTime = day } }
+                .Concat(steps.Select((s, i) => new TackTimeRecord { ActionID = s, WorkFlow = "ArchiveFlow", TriggerTime = day.AddSeconds(1.5 * i) }))).Wait();
 
+            // A first start that can't append to the archive leaves the records to the next one.
+            var csv = Path.Combine(Collector.LogFolder, "archives", $"{day:yyyy-MM-dd}", "ArchiveFlow.csv");
+            Directory.CreateDirectory(csv);
+            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<ArchiveFlow>().Register()).Wait();
+            Directory.Delete(csv);
             TackTime.Start(Collector.FreeSql, header => header.WorkFlow<ArchiveFlow>().Register()).Wait();
             var table = TackTime.Data.GetTackTimeRecords(day.Date, "ArchiveFlow").Result;
 

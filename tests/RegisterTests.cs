@@ -22,6 +22,31 @@ namespace Garretor.Dispenser.TackTimes.Tests
         Dispense,
     }
 
+    public enum AliasFlow
+    {
+        Load,
+        Dispense,
+        Glue = Dispense,
+    }
+
+    public static class OldVersion
+    {
+        public enum ShrinkFlow
+        {
+            Load,
+            Dispense,
+            Unload,
+        }
+    }
+
+    /// <summary>
+    /// The same workflow with fewer steps, as a later version of the program has it.
+    /// </summary>
+    public enum ShrinkFlow
+    {
+        Load,
+    }
+
     public class RegisterTests
     {
         private static TackTimeDecs[] Rows(string workflow)
@@ -54,12 +79,15 @@ namespace Garretor.Dispenser.TackTimes.Tests
         [Fact]
         public void Refresh_brings_back_workflows_from_the_shared_block()
         {
-            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<RefreshFlow>().Register()).Wait();
+            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<RefreshFlow>().WorkFlow<AliasFlow>().WorkFlow<OldVersion.ShrinkFlow>().Register()).Wait();
+            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<ShrinkFlow>().Register()).Wait();
             TackTimeHeader.TackTimeDescriptions.Clear();
 
             TackTimeHeader.Refresh();
 
             Assert.Equal(new[] { "Load", "Dispense" }, TackTimeHeader.TackTimeDescriptions["RefreshFlow"].OrderBy(s => s.Key).Select(s => s.Value));
+            Assert.Equal(new[] { 0, 1 }, TackTimeHeader.TackTimeDescriptions["AliasFlow"].Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "Load" }, TackTimeHeader.TackTimeDescriptions["ShrinkFlow"].Values);
         }
     }
 }

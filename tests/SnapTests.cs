@@ -1,13 +1,21 @@
+using FreeSql;
 using Garretor.Dispenser.TackTimes.Collector;
 using Garretor.Dispenser.TackTimes.Entities;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
 namespace Garretor.Dispenser.TackTimes.Tests
 {
     public enum SnapFlow
+    {
+        Load,
+        Dispense,
+    }
+
+    public enum LateFlow
     {
         Load,
         Dispense,
@@ -44,6 +52,26 @@ namespace Garretor.Dispenser.TackTimes.Tests
                 .Any(r => r.ActionID == (int)SnapFlow.Dispense));
             Assert.Equal(new[] { 0, 1 }, rows.OrderBy(r => r.Id).Select(r => r.ActionID));
             Assert.Equal("{\"Weight\":1.5}", rows.OrderBy(r => r.Id).First().Information);
+
+            // A database out of reach: the caller is told, and the step is stored once it is back.
+            var errors = new List<Exception>();
+            Action<TackTimeRecord, Exception> onError = (record, exception) => errors.Add(exception);
+            if (Directory.Exists("late")) Directory.Delete("late", true);
+            var late = new FreeSqlBuilder().UseConnectionString(DataType.Sqlite, "Data Source=late/tests.db").Build();
+            TackTime.Start(late, header => { }).Wait();
+            TackTime.OnTackTimeError += onError;
+            try
+            {
+                TackTime.Row(LateFlow.Load).Snap();
+                Collector.Eventually(() => errors.Count > 0);
+            }
+            finally
+            {
+                TackTime.OnTackTimeError -= onError;
+            }
+            Directory.CreateDirectory("late");
+            TackTime.Row(LateFlow.Dispense).Snap();
+            Collector.Eventually(() => late.Select<TackTimeRecord>().ToList().Count == 2);
         }
     }
 }

@@ -61,6 +61,11 @@ namespace Garretor.Dispenser.TackTimes.Tests
 
             Assert.All(TackTime.Data.TT_Trace()["StepFlowMany"], s => Assert.Equal(20, s.Value.Length));
             Assert.Equal(2, TackTime.Data.CT()["StepFlowMany"].Count);
+
+            // After a restart a step's trace starts anew in the shared block.
+            TackTime.Start(Collector.FreeSql, header => header.WorkFlow<StepFlow>("Many").Register()).Wait();
+            Snap("Many", StepFlow.Load, StepFlow.Dispense);
+            Assert.All(TackTime.Data.TT_Trace()["StepFlowMany"], s => Assert.Single(s.Value));
         }
 
         [Fact]
@@ -70,12 +75,21 @@ namespace Garretor.Dispenser.TackTimes.Tests
             var t = Snap("Off", StepFlow.Load, StepFlow.Dispense);
 
             TackTime.Data.Enabled = false;
-            Snap("Off", StepFlow.Load, StepFlow.Dispense);
+            try
+            {
+                // A restart reads the switch back.
+                TackTime.Start(Collector.FreeSql, header => header.WorkFlow<StepFlow>("Off").Register()).Wait();
+                Snap("Off", StepFlow.Load, StepFlow.Dispense);
 
-            Assert.Equal(t[1], TackTime.Data.TT(StepFlow.Dispense, "Off"));
-            Assert.Equal(0, TackTime.Data.TT(StepFlow.Load, "Off"));
-            Assert.Contains("[Property]\nEnable=False", File.ReadAllText(Path.Combine(Collector.LogFolder, "TackTime.ini")).Replace("\r", ""));
-            Assert.False(TackTime.Data.Enabled);
+                Assert.Equal(t[1], TackTime.Data.TT(StepFlow.Dispense, "Off"));
+                Assert.Equal(0, TackTime.Data.TT(StepFlow.Load, "Off"));
+                Assert.Contains("[Property]\nEnable=False", File.ReadAllText(Path.Combine(Collector.LogFolder, "TackTime.ini")).Replace("\r", ""));
+                Assert.False(TackTime.Data.Enabled);
+            }
+            finally
+            {
+                TackTime.Data.Enabled = true;
+            }
         }
     }
 }
