@@ -60,7 +60,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
             }
         }
 
-        private DateTime LastMotionTrriger { get; set; } = DateTime.MinValue;
+        private DateTime LastMotionTrigger { get; set; } = DateTime.MinValue;
         private bool? enabled { get; set; }
         private ConcurrentDictionary<string, DateTime> WorkFlowTimestamps = new ConcurrentDictionary<string, DateTime>();
         private ConcurrentDictionary<string, (long, long)> RecordsBackupCursor = new ConcurrentDictionary<string, (long, long)>();
@@ -101,7 +101,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
 
         public double TT<TEnum>(TEnum action, string workflowseq = "") where TEnum : Enum
         {
-            // The cache key has to match the prefix OnMotionTrriger writes, which is "tacktime_"
+            // The cache key has to match the prefix OnMotionTrigger writes, which is "tacktime_"
             // followed by the enum name and sequence. When nothing matches, the method returns -1.
             List<KeyValuePair<ushort, double>> values = TackTimeShareCache.ReadValueFromMemory($"tacktime_{typeof(TEnum).Name + workflowseq}");
 
@@ -346,7 +346,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
             return dataTable;
         }
 
-        public void OnMotionTrriger<TEnum>(int actionid, DateTime stamp, string workflowseq = "") where TEnum : Enum
+        public void OnMotionTrigger<TEnum>(int actionid, DateTime stamp, string workflowseq = "") where TEnum : Enum
         {
             if (!Enabled) return;
             string guid = $"{typeof(TEnum).Name}{workflowseq}-{actionid}";
@@ -377,7 +377,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
             else
                 WorkFlowTimestamps[$"{typeof(TEnum).Name + workflowseq}"] = stamp;
 
-            LastMotionTrriger = DateTime.Now;
+            LastMotionTrigger = DateTime.Now;
             // Restarting the timer after every motion keeps it from elapsing while motions keep
             // arriving. It stops itself 30 minutes after the last restart.
             Timer.Start();
@@ -541,7 +541,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
                 {
                     if (count >= 1000)
                     {
-                        if (LastMotionTrriger < DateTime.Now.AddMinutes(-30))
+                        if (LastMotionTrigger < DateTime.Now.AddMinutes(-30))
                         {
                             Thread.Yield();
                             OnTackTimeBackup(count);

@@ -69,7 +69,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
             // 入队后立即返回，不等待写入
             TackTimeQueue.Enqueue(Record);
             TackTime.RaiseOnTackTimeRecord(Record, Enum.GetName(typeof(TEnum), Record.ActionID));
-            ((TackTimeDataManager)TackTime.Data).OnMotionTrriger<TEnum>(Record.ActionID, Record.TriggerTime, WorkFlowSequence);
+            ((TackTimeDataManager)TackTime.Data).OnMotionTrigger<TEnum>(Record.ActionID, Record.TriggerTime, WorkFlowSequence);
 
             // 尝试启动写入任务（仅当未在写入时）
             if (Interlocked.CompareExchange(ref _isWriting, 1, 0) == 0)
