@@ -86,7 +86,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
                 foreach (var item in Enum.GetValues(workflow.Item1))
                 {
                     var itemName = Enum.GetName(workflow.Item1, item);
-                    var itemVaule = Convert.ToInt32(item);
+                    var itemValue = Convert.ToInt32(item);
                     string itemDesc = string.Empty;
 
                     var field = workflow.Item1.GetField(itemName);
@@ -101,35 +101,35 @@ namespace Garretor.Dispenser.TackTimes.Collector
                     {
                         entities.Add(workflow.Item1.Name + workflow.Item2 , new List<TackTimeDecs>());
                     }
-                    entities[workflow.Item1.Name + workflow.Item2].Add(new TackTimeDecs { ActionID = itemVaule, ActionName = itemName, WorkFlow = workflow.Item1.Name + workflow.Item2,Description=itemDesc });
+                    entities[workflow.Item1.Name + workflow.Item2].Add(new TackTimeDecs { ActionID = itemValue, ActionName = itemName, WorkFlow = workflow.Item1.Name + workflow.Item2,Description=itemDesc });
 
                     // TryAdd keeps the first name when several enum members share a value.
-                    motions.TryAdd(itemVaule, itemName);
+                    motions.TryAdd(itemValue, itemName);
 
                     IEnumerable<MotionAttribute> motion_attrs = field.GetCustomAttributes<MotionAttribute>();
                     foreach (var attr in motion_attrs)
                     {
                         if (TackTimeLanuages.ContainsKey(attr.Language))
                         {
-                            if (TackTimeLanuages[attr.Language].ContainsKey($"{workflow.Item1.Name + workflow.Item2}-{itemVaule}"))
+                            if (TackTimeLanuages[attr.Language].ContainsKey($"{workflow.Item1.Name + workflow.Item2}-{itemValue}"))
                             {
-                                TackTimeLanuages[attr.Language][$"{workflow.Item1.Name + workflow.Item2}-{itemVaule}"] = (attr.Name, attr.Description);
+                                TackTimeLanuages[attr.Language][$"{workflow.Item1.Name + workflow.Item2}-{itemValue}"] = (attr.Name, attr.Description);
                             }
                             else
                             {
-                                TackTimeLanuages[attr.Language].Add($"{workflow.Item1.Name + workflow.Item2}-{itemVaule}", (attr.Name, attr.Description));
+                                TackTimeLanuages[attr.Language].Add($"{workflow.Item1.Name + workflow.Item2}-{itemValue}", (attr.Name, attr.Description));
                             }
                         }
                         else
                         {
-                            TackTimeLanuages.Add(attr.Language, new Dictionary<string, (string, string)>() { { $"{workflow.Item1.Name + workflow.Item2}-{itemVaule}", (attr.Name, attr.Description) } });
+                            TackTimeLanuages.Add(attr.Language, new Dictionary<string, (string, string)>() { { $"{workflow.Item1.Name + workflow.Item2}-{itemValue}", (attr.Name, attr.Description) } });
                         }
                     }
                     // Must come after the "zh_ww" check above, which guarantees the language
                     // exists here; attribute text wins over the enum name.
-                    if (!TackTimeLanuages["zh_ww"].ContainsKey($"{workflow.Item1.Name + workflow.Item2}-{itemVaule}"))
+                    if (!TackTimeLanuages["zh_ww"].ContainsKey($"{workflow.Item1.Name + workflow.Item2}-{itemValue}"))
                     {
-                        TackTimeLanuages["zh_ww"].Add($"{workflow.Item1.Name + workflow.Item2}-{itemVaule}", (itemName, itemDesc));
+                        TackTimeLanuages["zh_ww"].Add($"{workflow.Item1.Name + workflow.Item2}-{itemValue}", (itemName, itemDesc));
                     }
                 }
                 // Replaces any earlier step map for this key outright instead of merging.
