@@ -160,21 +160,21 @@ namespace Garretor.Dispenser.TackTimes.Collector
             JsonObject workflows = TackTimeShareCache.ReadInfoFromMemory("tacktime");
             foreach ( KeyValuePair<string, System.Text.Json.Nodes.JsonNode> workflow in workflows )
             {
-                Dictionary<int, List<double>> dicttt = new Dictionary<int, List<double>>(); //工时趋势数据
+                Dictionary<int, List<double>> traces = new Dictionary<int, List<double>>(); //工时趋势数据
                 List<KeyValuePair<ushort, double>> values = TackTimeShareCache.ReadValueFromMemory($"tacktime_{workflow.Key}");
                 foreach (KeyValuePair<ushort, double> value in values)
                 {
-                    if (dicttt.ContainsKey(value.Key))
+                    if (traces.ContainsKey(value.Key))
                     {
-                        dicttt[value.Key].Add(value.Value);
+                        traces[value.Key].Add(value.Value);
                     }
                     else
                     {
-                        dicttt.Add(value.Key, new List<double>() { value.Value });
+                        traces.Add(value.Key, new List<double>() { value.Value });
                     }
                 }
 
-                foreach (KeyValuePair<int, List<double>> traceValues in dicttt)
+                foreach (KeyValuePair<int, List<double>> traceValues in traces)
                 {
                     if (tts_2d.ContainsKey(workflow.Key))
                     {
@@ -349,11 +349,11 @@ namespace Garretor.Dispenser.TackTimes.Collector
         public void OnMotionTrigger<TEnum>(int actionid, DateTime stamp, string workflowseq = "") where TEnum : Enum
         {
             if (!Enabled) return;
-            string guid = $"{typeof(TEnum).Name}{workflowseq}-{actionid}";
-            if (!MotionAvgTackTimes.TryGetValue(guid, out (double, int, Queue<double>) avg))
+            string key = $"{typeof(TEnum).Name}{workflowseq}-{actionid}";
+            if (!MotionAvgTackTimes.TryGetValue(key, out (double, int, Queue<double>) avg))
             {
                 avg = (0, 0, new Queue<double>());
-                MotionAvgTackTimes.TryAdd(guid, avg);
+                MotionAvgTackTimes.TryAdd(key, avg);
             }
 
             if (!WorkFlowTimestamps.TryGetValue($"{typeof(TEnum).Name + workflowseq}", out var timestamp))
@@ -371,7 +371,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
             double avgtacktime = (stamp - timestamp).TotalSeconds;
             // Item1 holds the latest interval, not a running average. Item2 counts how many times
             // this action has fired.
-            MotionAvgTackTimes[guid] = (avgtacktime, avg.Item2+1, avg.Item3);
+            MotionAvgTackTimes[key] = (avgtacktime, avg.Item2+1, avg.Item3);
             if (timestamp == stamp)
                 WorkFlowTimestamps.TryAdd($"{typeof(TEnum).Name + workflowseq}", stamp);
             else
@@ -381,13 +381,13 @@ namespace Garretor.Dispenser.TackTimes.Collector
             // Restarting the timer after every motion keeps it from elapsing while motions keep
             // arriving. It stops itself 30 minutes after the last restart.
             Timer.Start();
-            List<KeyValuePair<ushort, double>> quences = new List<KeyValuePair<ushort, double>>();
+            List<KeyValuePair<ushort, double>> intervals = new List<KeyValuePair<ushort, double>>();
             // The values are reversed, so the newest interval comes first in the shared cache.
-            foreach (double ms in MotionAvgTackTimes[guid].Item3.Reverse())
+            foreach (double seconds in MotionAvgTackTimes[key].Item3.Reverse())
             {
-                quences.Add(new KeyValuePair<ushort, double>((ushort)actionid, ms));
+                intervals.Add(new KeyValuePair<ushort, double>((ushort)actionid, seconds));
             }
-            TackTimeShareCache.WriteValueInMemory($"tacktime_{typeof(TEnum).Name + workflowseq}", quences, actionid);
+            TackTimeShareCache.WriteValueInMemory($"tacktime_{typeof(TEnum).Name + workflowseq}", intervals, actionid);
         }
 
         public void OnTackTimeBackup(int size)
