@@ -402,7 +402,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
                 }
                 // The cursor with the lowest stored Id sets the query floor, so a workflow that
                 // lags behind makes the query return rows again for workflows already archived
-                // further on; the per-workflow guid check further down skips those rows.
+                // further on; the per-workflow archived Id check further down skips those rows.
                 var tasklist = TackFreeSql.Select<TackTimeRecord>().WithSql("SELECT * FROM TackTimeRecord WHERE TriggerTime < @TriggerTime AND Id > @Id LIMIT @SIZE", new { TriggerTime = DateTime.Today, Id = id, SIZE = size }).ToList();
                 var sets = tasklist.GroupBy(r => r.WorkFlow);
                 foreach (var set in sets)
@@ -420,18 +420,18 @@ namespace Garretor.Dispenser.TackTimes.Collector
                     bool needheader = false;
                     StringBuilder sb = new StringBuilder();
                     var lastTime = ordered.First().TriggerTime;
-                    long guid = 0;
+                    long archivedId = 0;
                     if (RecordsBackupCursor.ContainsKey(name))
                     {
                         lastTime = DateTime.FromFileTimeUtc(RecordsBackupCursor[name].Item1);
-                        guid = RecordsBackupCursor[name].Item2;
+                        archivedId = RecordsBackupCursor[name].Item2;
                     }
                     for (int i = 0; i < ordered.Count(); ++i)
                     {
                         // Rows at or below this workflow's archived Id were written in an earlier
                         // pass and are skipped, so running the backup again over the same rows
                         // never duplicates CSV lines.
-                        if (guid >= ordered.ElementAt(i).Id)
+                        if (archivedId >= ordered.ElementAt(i).Id)
                             continue;
                         if (i < ordered.Count() - 1)
                         {
@@ -462,14 +462,14 @@ namespace Garretor.Dispenser.TackTimes.Collector
                                 }
                                 texts.Add(sb.ToString());
                                 sb.Clear();
-                                guid = first.Id;
+                                archivedId = first.Id;
                                 if (RecordsBackupCursor.ContainsKey(name))
                                 {
-                                    RecordsBackupCursor[name] = (lastTime.ToFileTimeUtc(), guid);
+                                    RecordsBackupCursor[name] = (lastTime.ToFileTimeUtc(), archivedId);
                                 }
                                 else
                                 {
-                                    RecordsBackupCursor.TryAdd(name, (lastTime.ToFileTimeUtc(), guid));
+                                    RecordsBackupCursor.TryAdd(name, (lastTime.ToFileTimeUtc(), archivedId));
                                 }
                             }
                         }
@@ -479,15 +479,15 @@ namespace Garretor.Dispenser.TackTimes.Collector
                             var second = (i > 0) ? ordered.ElementAt(i - 1) : ordered.ElementAt(i);
                             if (second.ActionID > first.ActionID)
                             {
-                                guid = second.Id;
+                                archivedId = second.Id;
                                 lastTime = second.TriggerTime;
                                 if (RecordsBackupCursor.ContainsKey(name))
                                 {
-                                    RecordsBackupCursor[name] = (lastTime.ToFileTimeUtc(), guid);
+                                    RecordsBackupCursor[name] = (lastTime.ToFileTimeUtc(), archivedId);
                                 }
                                 else
                                 {
-                                    RecordsBackupCursor.TryAdd(name, (lastTime.ToFileTimeUtc(), guid));
+                                    RecordsBackupCursor.TryAdd(name, (lastTime.ToFileTimeUtc(), archivedId));
                                 }
                             }
                         }
