@@ -285,15 +285,15 @@ namespace Garretor.Dispenser.TackTimes.Collector
                             }
                             else
                             {
-                                var first = sequences.ElementAt(i);
-                                var second = (i > 0) ? sequences.ElementAt(i - 1) : sequences.ElementAt(i);
+                                var last = sequences.ElementAt(i);
+                                var previous = (i > 0) ? sequences.ElementAt(i - 1) : sequences.ElementAt(i);
                                 // A cycle that the last record closes was added at the record
                                 // before it, so no row is added here; the partial cycle is left
                                 // out of the table.
-                                if ( second.ActionID > first.ActionID)
+                                if ( previous.ActionID > last.ActionID)
                                 {
                                     recordRow = dataTable.NewRow();
-                                    recordTime = second.TriggerTime;
+                                    recordTime = previous.TriggerTime;
                                     j = 1;
                                 }
                                 else
@@ -475,12 +475,12 @@ namespace Garretor.Dispenser.TackTimes.Collector
                         }
                         else
                         {
-                            var first = ordered.ElementAt(i);
-                            var second = (i > 0) ? ordered.ElementAt(i - 1) : ordered.ElementAt(i);
-                            if (second.ActionID > first.ActionID)
+                            var last = ordered.ElementAt(i);
+                            var previous = (i > 0) ? ordered.ElementAt(i - 1) : ordered.ElementAt(i);
+                            if (previous.ActionID > last.ActionID)
                             {
-                                archivedId = second.Id;
-                                lastTime = second.TriggerTime;
+                                archivedId = previous.Id;
+                                lastTime = previous.TriggerTime;
                                 if (RecordsBackupCursor.ContainsKey(name))
                                 {
                                     RecordsBackupCursor[name] = (lastTime.ToFileTimeUtc(), archivedId);
