@@ -123,7 +123,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
         {
             Dictionary<string, List<KeyValuePair<int, double>>> motions = new Dictionary<string, List<KeyValuePair<int, double>>>();
             JsonObject workflows = TackTimeShareCache.ReadInfoFromMemory("tacktime");
-            foreach (KeyValuePair<string, System.Text.Json.Nodes.JsonNode> workflow in workflows)
+            foreach (KeyValuePair<string, JsonNode> workflow in workflows)
             {
                 // ushort.MaxValue serves as the starting sentinel, so the first key always differs
                 // from it.
@@ -158,7 +158,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
             //先读取过去20条工时记录，按动作序列映射存储 [{(int)Action, x1,y1,x2,y2, .... xn, yn}]
             Dictionary<string, List<KeyValuePair<int, double[]>>> tts_2d = new Dictionary<string, List<KeyValuePair<int, double[]>>>();
             JsonObject workflows = TackTimeShareCache.ReadInfoFromMemory("tacktime");
-            foreach ( KeyValuePair<string, System.Text.Json.Nodes.JsonNode> workflow in workflows )
+            foreach ( KeyValuePair<string, JsonNode> workflow in workflows )
             {
                 Dictionary<int, List<double>> traces = new Dictionary<int, List<double>>(); //工时趋势数据
                 List<KeyValuePair<ushort, double>> values = TackTimeShareCache.ReadValueFromMemory($"tacktime_{workflow.Key}");
@@ -199,7 +199,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
             //先读取过去20条工时记录，按动作序列映射存储 [{(int)Action, x1,y1,x2,y2, .... xn, yn}]
             Dictionary<string, double[]> tts_1d = new Dictionary<string, double[]>();
             JsonObject workflows = TackTimeShareCache.ReadInfoFromMemory("tacktime");
-            foreach (KeyValuePair<string, System.Text.Json.Nodes.JsonNode> workflow in workflows)
+            foreach (KeyValuePair<string, JsonNode> workflow in workflows)
             {
                 ushort prekey = ushort.MaxValue;
                 int iterator = 0;

@@ -120,7 +120,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
                     {
                         try
                         {
-                            await TackTimeRow<TEnum>.TackRepository.InsertManyAsync(records);
+                            await TackRepository.InsertManyAsync(records);
                         }
                         catch (Exception ex)
                         {

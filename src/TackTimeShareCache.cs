@@ -125,8 +125,7 @@ namespace Garretor.Dispenser.TackTimes.Collector
                 {
                     return null;
                 }
-                var json = data;
-                return JsonSerializer.Deserialize<JsonObject>(json, new JsonSerializerOptions {  PropertyNameCaseInsensitive = true,
+                return JsonSerializer.Deserialize<JsonObject>(data, new JsonSerializerOptions {  PropertyNameCaseInsensitive = true,
                         Encoder = JavaScriptEncoder.Create(UnicodeRanges.All)});
             }
         }
